@@ -8,7 +8,7 @@ namespace Multiplayer.Lobby.Tournament
 {
     public static class LobbyTournament
     {
-        public const string TOURNAMENT_ENDPOINT = "https://gameserver.example:8081";
+        public static readonly string TOURNAMENT_ENDPOINT = Environment.GetEnvironmentVariable("TOURNAMENT_ENDPOINT") ?? "https://gameserver.example:8081";
         public static string TournamentLobbyId { get; private set; } = "";
         public const string NETWORK = "mainnet";
         public const int NetworkId = 1;

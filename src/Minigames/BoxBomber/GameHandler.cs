@@ -94,7 +94,7 @@ namespace Multiplayer.Minigames.BoxBomber
             GetAllBoxPlayersSorted();
             HelperFunction.Wait(2f, () => {
                 SelectBoxServer();
-                NetworkgameStarted = true;
+                gameStarted = true;
             });
         }
 
@@ -120,7 +120,7 @@ namespace Multiplayer.Minigames.BoxBomber
             ExplodeClient(selectedBoxPlayer);
 
             RemovePlayerAtIndex(savedInd);
-            NetworkselectedBoxPlayer = -1;
+            selectedBoxPlayer = -1;
 
             HelperFunction.Wait(timeToSleepForNextBox, () =>
             {
@@ -169,7 +169,7 @@ namespace Multiplayer.Minigames.BoxBomber
             {
                 timer = HelperFunction.RandomArrayElement(bombTimers);
             }
-            NetworkselectedBoxPlayer = HelperFunction.RandomArrayIndex(boxBombPlayers, selectedBoxPlayer);
+            selectedBoxPlayer = HelperFunction.RandomArrayIndex(boxBombPlayers, selectedBoxPlayer);
             if(selectedBoxPlayer == -1) {
                 Debug.LogError($"No box selected in {boxBombPlayers.Length}");
                 return;
@@ -191,9 +191,9 @@ namespace Multiplayer.Minigames.BoxBomber
         private void SelectBoxCommand() //Called by players
         {
             SelectBoxServer();
-            NetworkkeypressCooldownRequired = true;
+            keypressCooldownRequired = true;
             HelperFunction.Wait(keypressCooldown, () => {
-                NetworkkeypressCooldownRequired = false;
+                keypressCooldownRequired = false;
             });
         }
 

@@ -1,0 +1,9 @@
+using System;
+
+namespace Multiplayer
+{
+    public static class ServerSecrets
+    {
+        public static string TournamentSecretKey => Environment.GetEnvironmentVariable("TOURNAMENT_SECRET_KEY") ?? "";
+    }
+}
