@@ -52,6 +52,18 @@ namespace Host
         public object Static(string type, string member) =>
             (object)Type(type).GetField(member)?.GetValue(null) ?? Type(type).GetProperty(member).GetValue(null);
 
+        /// <summary>A field or property of an object, private ones too, as the inspector shows them.</summary>
+        public static object Member(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                if (t.GetField(name, flags) is FieldInfo f) return f.GetValue(target);
+                if (t.GetProperty(name, flags) is PropertyInfo p) return p.GetValue(target);
+            }
+            throw new MissingMemberException(target.GetType().Name, name);
+        }
+
         public void SetStatic(string type, string member, object value) => Type(type).GetField(member).SetValue(null, value);
 
         /// <summary>The active objects of the scene of that type, in scene order.</summary>
