@@ -1,0 +1,74 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using Host;
+
+namespace Tests
+{
+    /// <summary>Starts sessions as the example does and reads the worlds.</summary>
+    static class Play
+    {
+        public const string Client = "Multiplayer.Lobby.LobbyClient";
+
+        public static Session Lobby(int players, bool tournament = false, string code = null)
+        {
+            Session session = new Session("LobbyRunning", w =>
+            {
+                w.SetStatic("Example.Scenes", "tournament", tournament);
+                if (w.ConnectionId != 0 || code == null) { return; }
+                dynamic lobbyData = Activator.CreateInstance(w.Type("Multiplayer.Lobby.LobbyNetworkManager+LobbyData"));
+                lobbyData.code = code;
+                w.SetStatic("Multiplayer.Lobby.LobbyNetworkManager", "lobbyData", (object)lobbyData);
+            });
+            for (int i = 1; i <= players; i++)
+            {
+                session.Connect("p" + i, w =>
+                {
+                    w.SetStatic(Client, "localPlayerName", w.Name);
+                    w.SetStatic(Client, "localWalletAddress", "wallet_" + w.Name);
+                });
+            }
+            session.Run(4);
+            return session;
+        }
+
+        public static dynamic Local(World world, string type) => world.FindAll(type).FirstOrDefault(p => p.isLocalPlayer);
+        public static string Scene(World world) => ((dynamic)world.Call("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name;
+
+        public static void Switch(Session session, string scene)
+        {
+            session.Server.Find(Client).ChangeSceneFromServer(scene);
+            session.Run(0.1f);
+        }
+
+        public static dynamic LastEntry(Session session) => Enumerable.Last(session.Server.Find("Multiplayer.Lobby.LobbyLeaderboard").leaderboard);
+        public static int[] ConIds(dynamic entry) => ((object[])entry.playerPlacements).Select(p => (int)((dynamic)p).conId).ToArray();
+    }
+
+    /// <summary>Answers every request with the same body, for the rules on what the backend answers.</summary>
+    sealed class FixedAnswer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly string Url;
+
+        public FixedAnswer(string body)
+        {
+            Url = "http://127.0.0.1:" + new Random().Next(20000, 60000);
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => listener.Close();
+    }
+}
