@@ -55,7 +55,7 @@ namespace Example
             {
                 Section("Alice presses the pay-in button");
                 alice.Find("Multiplayer.Lobby.Tournament.LobbyTournamnentUiButton").PayIn();
-                session.RunUntil(() => session.Logged("pay-in"), 10);
+                session.WaitFor(() => session.Logged("pay-in"));
             }
 
             Section("Quizduel: Alice and Bob vote History, Carol Science; Alice answers right, Bob always A, Carol never");
@@ -135,7 +135,7 @@ namespace Example
             session.Disconnect(carol);
             session.Run(1);
             session.StopServer();
-            session.RunUntil(() => !tournament || backend.Seen().Any(r => r.Contains("/delete/")), 10);
+            session.WaitFor(() => !tournament || backend.Seen().Any(r => r.Contains("/delete/")));
 
             Section("Summary: what the backend was told");
             foreach (string request in backend.Seen()) { Console.WriteLine("  " + request); }

@@ -173,6 +173,16 @@ namespace Host
             return condition();
         }
 
+        /// <summary>RunUntil for what waits on the backend: each frame also gives a real moment to its answers.</summary>
+        public bool WaitFor(Func<bool> condition, float seconds = 20)
+        {
+            return RunUntil(() =>
+            {
+                System.Threading.Thread.Sleep(2);
+                return condition();
+            }, seconds);
+        }
+
         public bool Logged(string text) { lock (Log) return Log.Any(line => line.Contains(text)); }
     }
 }
