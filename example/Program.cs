@@ -50,6 +50,7 @@ namespace Example
                 });
             }
             session.Run(4);
+            Console.WriteLine("In the lobby: " + string.Join(", ", server.FindAll(Client).Select(c => c.playerName)));
             World alice = session.Clients[0], carol = session.Clients[2];
             if (tournament)
             {
@@ -111,7 +112,8 @@ namespace Example
                 }
                 return Scene(server) == "LobbyRunning";
             }, 300);
-            PrintLeaderboardEntry(server);
+            int[] places = PrintLeaderboardEntry(server);
+            Console.WriteLine("Explosions in order: " + string.Join(", ", places.Skip(1).Reverse().Select(Name)) + "; winner: " + Name(places[0]));
             session.Run(6);
             foreach (World c in session.Clients)
             {
@@ -141,10 +143,13 @@ namespace Example
             foreach (string request in backend.Seen()) { Console.WriteLine("  " + request); }
         }
 
-        static void PrintLeaderboardEntry(World server)
+        /// <summary>Prints the last lobby leaderboard entry; its connections from first place to last.</summary>
+        static int[] PrintLeaderboardEntry(World server)
         {
             dynamic entry = Enumerable.Last(server.Find("Multiplayer.Lobby.LobbyLeaderboard").leaderboard);
-            Console.WriteLine("Lobby leaderboard " + entry.scene + ": " + string.Join(", ", ((object[])entry.playerPlacements).Select(p => ((dynamic)p).placement + ". " + Name(((dynamic)p).conId))));
+            int[] connections = ((object[])entry.playerPlacements).Select(p => (int)((dynamic)p).conId).ToArray();
+            Console.WriteLine("Lobby leaderboard " + entry.scene + ": " + string.Join(", ", connections.Select((c, i) => (i + 1) + ". " + Name(c))));
+            return connections;
         }
     }
 }
