@@ -63,6 +63,7 @@ namespace Tests
             World p1 = session.Clients[0], p2 = session.Clients[1];
             dynamic own = Local(p1, Client), other = Local(p2, Client);
             p1.Find("UnityEngine.Camera").transform.rotation = (dynamic)p1.Call("UnityEngine.Quaternion", "Euler", 0f, 90f, 0f);
+            Assert.Same(own.gameObject, p1.Find("Cinemachine.CinemachineFreeLook").m_Follow.parent.gameObject);
             float startX = own.transform.position.x, startZ = own.transform.position.z, otherX = other.transform.position.x;
 
             p1.Input("Vertical", 1);
