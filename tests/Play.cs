@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Host;
@@ -55,7 +56,10 @@ namespace Tests
 
         public FixedAnswer(string body)
         {
-            Url = "http://127.0.0.1:" + new Random().Next(20000, 60000);
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             Task.Run(async () =>
