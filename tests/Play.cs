@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Host;
@@ -56,10 +55,7 @@ namespace Tests
 
         public FixedAnswer(string body)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Url = Backend.FreeLocalUrl();
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             Task.Run(async () =>

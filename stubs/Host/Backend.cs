@@ -28,13 +28,20 @@ namespace Host
         public Backend(string secret)
         {
             Secret = secret;
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Url = FreeLocalUrl();
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             Task.Run(Serve);
+        }
+
+        /// <summary>An address on 127.0.0.1 with a port that no one listens on.</summary>
+        public static string FreeLocalUrl()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return url;
         }
 
         /// <summary>Points the game's settings at this backend.</summary>
