@@ -49,7 +49,7 @@ namespace Tests
                     if (question == null) { continue; }
                     if (i == 0 && !round.asked.Contains((string)question.question)) { round.asked.Add(question.question); }
                     if (answers[i] == null || answered[i] == question.question || !Local(c, Quiz + "QuizPlayer").questionActive) { continue; }
-                    if (waited[i]++ < delays[i] / Session.FrameTime) { continue; }
+                    if (waited[i]++ < delays[i] / session.FrameTime) { continue; }
                     waited[i] = 0;
                     answered[i] = question.question;
                     c.FindAll(Quiz + "QuestionOptionPanel").First(p => answers[i] == "right" ? p.option == question.answer : p.name == "Option" + answers[i]).OnAnswerClicked();

@@ -83,11 +83,12 @@ namespace Host
 
     public class Session
     {
-        public const float FrameTime = 0.02f;
         readonly string scenes;
         readonly Action<World> setup;
         int nextConnectionId = 1;
         public readonly World Server;
+        /// <summary>The engine's fixed frame time, read from the server world.</summary>
+        public readonly float FrameTime;
         public readonly List<World> Clients = new List<World>();
         public readonly List<string> Log = new List<string>();
         public bool Echo;
@@ -99,6 +100,7 @@ namespace Host
             this.setup = setup;
             Echo = echo;
             Server = NewWorld("server", 0);
+            FrameTime = (float)Server.Static("UnityEngine.Engine", "FrameTime");
             Server.Call("Mirror.Transport", "StartServer", scene);
         }
 
