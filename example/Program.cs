@@ -13,8 +13,31 @@ namespace Example
         static readonly string[] names = { "Alice", "Bob", "Carol" };
 
         static void Section(string title) => Console.WriteLine("=== " + title);
-        static dynamic Local(World world, string type) => world.FindAll(type).FirstOrDefault(p => p.isLocalPlayer);
-        static string Scene(World world) => ((dynamic)world.Call("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name;
+        public static dynamic Local(World world, string type) => world.FindAll(type).FirstOrDefault(p => p.isLocalPlayer);
+        public static string Scene(World world) => ((dynamic)world.Call("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name;
+
+        /// <summary>Starts the dedicated server on the lobby, a tournament lobby or not, for the lobby code if there is one.</summary>
+        public static Session StartLobby(bool tournament, string code, bool echo = false)
+        {
+            return new Session("LobbyRunning", w =>
+            {
+                w.SetStatic("Example.Scenes", "tournament", tournament);
+                if (w.ConnectionId != 0 || code == null) { return; }
+                dynamic lobbyData = Activator.CreateInstance(w.Type("Multiplayer.Lobby.LobbyNetworkManager+LobbyData"));
+                lobbyData.code = code;
+                w.SetStatic("Multiplayer.Lobby.LobbyNetworkManager", "lobbyData", (object)lobbyData);
+            }, echo);
+        }
+
+        /// <summary>A player enters a name and a wallet address and joins.</summary>
+        public static World Join(Session session, string name)
+        {
+            return session.Connect(name, w =>
+            {
+                w.SetStatic(Client, "localPlayerName", name);
+                w.SetStatic(Client, "localWalletAddress", "wallet_" + name.ToLower());
+            });
+        }
         static string Name(int connectionId) => names[connectionId - 1];
 
         public static void Main(string[] args)
@@ -30,24 +53,13 @@ namespace Example
             string code = args.SkipWhile(a => a != "--code").Skip(1).FirstOrDefault() ?? "LOBBY1";
             using Backend backend = new Backend("example-secret");
             backend.UseForGame();
-            Session session = new Session("LobbyRunning", w =>
-            {
-                w.SetStatic("Example.Scenes", "tournament", tournament);
-                if (w.ConnectionId != 0) { return; }
-                dynamic lobbyData = Activator.CreateInstance(w.Type("Multiplayer.Lobby.LobbyNetworkManager+LobbyData"));
-                lobbyData.code = code;
-                w.SetStatic("Multiplayer.Lobby.LobbyNetworkManager", "lobbyData", (object)lobbyData);
-            }, echo: true);
+            Session session = StartLobby(tournament, code, echo: true);
             World server = session.Server;
 
             Section((tournament ? "Tournament lobby " : "Lobby ") + code + ": players join");
             foreach (string name in names)
             {
-                session.Connect(name, w =>
-                {
-                    w.SetStatic(Client, "localPlayerName", name);
-                    w.SetStatic(Client, "localWalletAddress", "wallet_" + name.ToLower());
-                });
+                Join(session, name);
             }
             session.Run(4);
             Console.WriteLine("In the lobby: " + string.Join(", ", server.FindAll(Client).Select(c => c.playerName)));

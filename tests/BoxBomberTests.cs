@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Host;
 using Xunit;
+using static Example.Program;
 using static Tests.Play;
 
 namespace Tests

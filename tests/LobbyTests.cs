@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Host;
 using Xunit;
+using static Example.Program;
 using static Tests.Play;
 
 namespace Tests

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using Example;
 using Host;
 
 namespace Tests
@@ -14,28 +15,14 @@ namespace Tests
 
         public static Session Lobby(int players, bool tournament = false, string code = null)
         {
-            Session session = new Session("LobbyRunning", w =>
-            {
-                w.SetStatic("Example.Scenes", "tournament", tournament);
-                if (w.ConnectionId != 0 || code == null) { return; }
-                dynamic lobbyData = Activator.CreateInstance(w.Type("Multiplayer.Lobby.LobbyNetworkManager+LobbyData"));
-                lobbyData.code = code;
-                w.SetStatic("Multiplayer.Lobby.LobbyNetworkManager", "lobbyData", (object)lobbyData);
-            });
+            Session session = Program.StartLobby(tournament, code);
             for (int i = 1; i <= players; i++)
             {
-                session.Connect("p" + i, w =>
-                {
-                    w.SetStatic(Client, "localPlayerName", w.Name);
-                    w.SetStatic(Client, "localWalletAddress", "wallet_" + w.Name);
-                });
+                Program.Join(session, "p" + i);
             }
             session.Run(4);
             return session;
         }
-
-        public static dynamic Local(World world, string type) => world.FindAll(type).FirstOrDefault(p => p.isLocalPlayer);
-        public static string Scene(World world) => ((dynamic)world.Call("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name;
 
         public static void Switch(Session session, string scene)
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
 using Xunit;
+using static Example.Program;
 using static Tests.Play;
 
 namespace Tests

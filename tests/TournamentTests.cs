@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Host;
 using Xunit;
+using static Example.Program;
 using static Tests.Play;
 
 namespace Tests
