@@ -40,6 +40,12 @@ namespace Mirror
         public NetworkConnection(int connectionId) { this.connectionId = connectionId; }
     }
 
+    /// <summary>The server's side of a client's connection; a Command's parameter of this type gets the caller's.</summary>
+    public class NetworkConnectionToClient : NetworkConnection
+    {
+        public NetworkConnectionToClient(int connectionId) : base(connectionId) { }
+    }
+
     public class NetworkIdentity : MonoBehaviour
     {
         public uint netId { get; internal set; }
@@ -365,7 +371,7 @@ namespace Mirror
                 case "state": if (identity != null) Apply(identity, (object[])m[2], false); break;
                 case "sync": if (identity != null) Apply(identity, (object[])m[2], true); break;
                 case "destroy": if (identity != null) Object.Destroy(identity.gameObject); break;
-                case "call": if (identity != null) Invoke(identity, m); break;
+                case "call": if (identity != null) Invoke(identity, m, from); break;
                 case "tf":
                     if (identity == null || identity.isOwned || (NetworkServer.active && identity.connectionToClient?.connectionId != from)) break;
                     identity.transform.position = identity.sentPosition = (Vector3)Decode(m[2], typeof(Vector3));
@@ -377,7 +383,7 @@ namespace Mirror
 
         static void Connect(int id)
         {
-            NetworkConnection conn = new NetworkConnection(id);
+            NetworkConnection conn = new NetworkConnectionToClient(id);
             NetworkServer.connections[id] = conn;
             Send(id, "scene", SceneManager.GetActiveScene().name, generation);
             foreach (NetworkIdentity identity in spawned.Values.ToList())
@@ -407,14 +413,15 @@ namespace Mirror
             Apply(identity, (object[])m[7], false);
         }
 
-        static void Invoke(NetworkIdentity identity, object[] m)
+        static void Invoke(NetworkIdentity identity, object[] m, int from)
         {
             NetworkBehaviour behaviour = identity.GetComponents<NetworkBehaviour>()[(int)m[2]];
             object[] args = (object[])m[4];
             MethodInfo info = Method(behaviour.GetType(), (string)m[3], args.Length);
             ParameterInfo[] parameters = info.GetParameters();
             arriving = true;
-            try { info.Invoke(behaviour, args.Select((a, i) => Decode(a, parameters[i].ParameterType)).ToArray()); }
+            try { info.Invoke(behaviour, args.Select((a, i) => parameters[i].ParameterType == typeof(NetworkConnectionToClient)
+                ? NetworkServer.connections.GetValueOrDefault(from) : Decode(a, parameters[i].ParameterType)).ToArray()); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             finally { arriving = false; }
         }

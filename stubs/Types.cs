@@ -126,7 +126,7 @@ namespace UnityEngine
     public class CharacterController : Component
     {
         public bool isGrounded { get; private set; }
-        public float stepOffset;
+        public float stepOffset = 0.3f;
 
         public void Move(Vector3 motion)
         {
