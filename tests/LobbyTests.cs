@@ -87,6 +87,7 @@ namespace Tests
             Assert.True(own.transform.position.y > 0.5f);
             session.Run(1.5f);
             Assert.Equal(0f, (float)own.transform.position.y);
+            Assert.Equal(0.3f, (float)On(p1, "UnityEngine.CharacterController", own).stepOffset);
 
             p1.SetStatic("Multiplayer.Lobby.LobbyChat", "chatOpen", true);
             float x = own.transform.position.x;

@@ -30,7 +30,7 @@ namespace Multiplayer.PlayerMovementControllers
         private float? lastGroundedTime;
         private float? jumpButtonPressedTime;
         /// <summary>
-        /// Never assigned here, so it stays 0 and grounded frames restore a step offset of 0.
+        /// The controller's step offset at start, which grounded frames restore after it is zeroed in the air.
         /// </summary>
         private float orgininalStepOffset;
 
@@ -79,6 +79,7 @@ namespace Multiplayer.PlayerMovementControllers
         private void Start()
         {
             characterController = gameObject.GetComponent<CharacterController>();
+            orgininalStepOffset = characterController.stepOffset;
             syncPlayerAnimation = gameObject.GetComponent<SyncVarPlayerAnimationState>();
 
             if (isLocalPlayer == true)
