@@ -188,8 +188,9 @@ namespace Multiplayer.Minigames.BoxBomber
         }
 
         [Command(requiresAuthority = false)]
-        private void SelectBoxCommand() //Called by players
+        private void SelectBoxCommand(NetworkConnectionToClient sender = null) //Called by the selected player
         {
+            if (selectedBoxPlayer == -1 || boxBombPlayers[selectedBoxPlayer].connectionToClient != sender) { return; }
             SelectBoxServer();
             keypressCooldownRequired = true;
             HelperFunction.Wait(keypressCooldown, () => {
