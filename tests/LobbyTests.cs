@@ -54,6 +54,25 @@ namespace Tests
             Assert.Equal(3, session.Server.FindAll("Multiplayer.PlayerMovementControllers.PlayerMovementThirdPerson").Length);
         }
 
+        [Fact]
+        public void PlayersWhoLeaveWhileLoadingNoLongerHoldBackTheStart()
+        {
+            Session session = Lobby(3);
+            Switch(session, "Quizduel");
+            World ready = session.Clients[0], leavesReady = session.Clients[1], stuck = session.Clients[2];
+            session.Clients.Remove(stuck);
+            Counter server = Listen(session.Server, "ServerStart"), client = Listen(ready, "ClientStart");
+            session.Run(3);
+            session.Disconnect(leavesReady);
+            session.Run(1);
+            Assert.Equal(0, server.count);
+
+            session.Disconnect(stuck);
+            session.Run(1);
+            Assert.Equal(1, server.count);
+            Assert.Equal(1, client.count);
+        }
+
         static dynamic PlayerOf(World world, string name) => world.FindAll(Client).Single(c => c.playerName == name);
         static dynamic On(World world, string type, dynamic player) => world.FindAll(type).Single(c => c.gameObject == player.gameObject);
 

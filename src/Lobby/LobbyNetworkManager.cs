@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Mirror;
 using Multiplayer.Lobby.Tournament;
+using Multiplayer.Minigames;
 using UnityEngine;
 
 namespace Multiplayer.Lobby
@@ -52,6 +53,7 @@ namespace Multiplayer.Lobby
         {
             PLAYERS.Remove(conn);
             base.OnServerDisconnect(conn);
+            FindObjectOfType<PlayersReadyForMinigameStart>()?.ConnectionLeft(conn);
             if (isTournament)
             {
                 _ = LobbyTournament.PlayerLeft(conn.connectionId.ToString());

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Mirror;
 using Multiplayer.Lobby;
 using REFERENCE.UI;
@@ -21,6 +22,7 @@ namespace Multiplayer.Minigames
         public static string TagToDeleteStatic = "";
 
         private int readyUpConnections;
+        private readonly HashSet<NetworkConnection> readyConnections = new HashSet<NetworkConnection>();
 
         [SerializeField]
         private UnityEvent ClientStart;
@@ -80,9 +82,10 @@ namespace Multiplayer.Minigames
         /// fires only when the count exactly equals the connection count.
         /// </summary>
         [Command(requiresAuthority = false)]
-        private void readyUp()
+        private void readyUp(NetworkConnectionToClient sender = null)
         {
             readyUpConnections++;
+            readyConnections.Add(sender);
 
             if (readyUpConnections == NetworkServer.connections.Count)
             {
@@ -90,6 +93,31 @@ namespace Multiplayer.Minigames
                 {
                     ServerStart.Invoke();
                     // The server invokes its own start and then tells every client to run theirs.
+                    readyUpClientCallback();
+
+                    SceneLoadingOverlay.Hide();
+
+                    ApplyScriptsToPlayers();
+                });
+            }
+        }
+
+        /// <summary>
+        /// Called by the network manager when a connection leaves: a ready one no longer counts, and
+        /// the start fires when the one that left was the last still loading.
+        /// </summary>
+        [Server]
+        public void ConnectionLeft(NetworkConnection conn)
+        {
+            if (readyConnections.Remove(conn))
+            {
+                readyUpConnections--;
+            }
+            else if (readyUpConnections > 0 && readyUpConnections == NetworkServer.connections.Count)
+            {
+                HelperFunction.Wait(0.5f, () =>
+                {
+                    ServerStart.Invoke();
                     readyUpClientCallback();
 
                     SceneLoadingOverlay.Hide();
