@@ -15,6 +15,9 @@ namespace Example
         static void Section(string title) => Console.WriteLine("=== " + title);
         public static dynamic Local(World world, string type) => world.FindAll(type).FirstOrDefault(p => p.isLocalPlayer);
         public static string Scene(World world) => ((dynamic)world.Call("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name;
+        /// <summary>The last lobby leaderboard entry, and an entry's connections from first place to last.</summary>
+        public static dynamic LastEntry(World server) => Enumerable.Last(server.Find("Multiplayer.Lobby.LobbyLeaderboard").leaderboard);
+        public static int[] ConIds(dynamic entry) => ((object[])entry.playerPlacements).Select(p => (int)((dynamic)p).conId).ToArray();
 
         /// <summary>Starts the dedicated server on the lobby, a tournament lobby or not, for the lobby code if there is one.</summary>
         public static Session StartLobby(bool tournament, string code, bool echo = false)
@@ -158,8 +161,8 @@ namespace Example
         /// <summary>Prints the last lobby leaderboard entry; its connections from first place to last.</summary>
         static int[] PrintLeaderboardEntry(World server)
         {
-            dynamic entry = Enumerable.Last(server.Find("Multiplayer.Lobby.LobbyLeaderboard").leaderboard);
-            int[] connections = ((object[])entry.playerPlacements).Select(p => (int)((dynamic)p).conId).ToArray();
+            dynamic entry = LastEntry(server);
+            int[] connections = ConIds(entry);
             Console.WriteLine("Lobby leaderboard " + entry.scene + ": " + string.Join(", ", connections.Select((c, i) => (i + 1) + ". " + Name(c))));
             return connections;
         }

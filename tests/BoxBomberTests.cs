@@ -40,7 +40,7 @@ namespace Tests
             List<int> order = PlayToTheEnd(session);
             Assert.Equal(2, session.Log.Count(l => l == "[server] Server Explode"));
             Assert.Equal(3, order.Distinct().Count());
-            dynamic entry = LastEntry(session);
+            dynamic entry = LastEntry(session.Server);
             Assert.Equal("BoxBomber", (string)entry.scene);
             Assert.Equal(Enumerable.Reverse(order), ConIds(entry));
             session.Step();

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -29,9 +28,6 @@ namespace Tests
             session.Server.Find(Client).ChangeSceneFromServer(scene);
             session.Run(0.1f);
         }
-
-        public static dynamic LastEntry(Session session) => Enumerable.Last(session.Server.Find("Multiplayer.Lobby.LobbyLeaderboard").leaderboard);
-        public static int[] ConIds(dynamic entry) => ((object[])entry.playerPlacements).Select(p => (int)((dynamic)p).conId).ToArray();
     }
 
     /// <summary>Answers every request with the same body, for the rules on what the backend answers.</summary>

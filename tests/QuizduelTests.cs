@@ -79,7 +79,7 @@ namespace Tests
             Assert.Equal(new[] { "p1", "p2", "p3" }, round.board.Select(r => r[1]));
             Assert.Equal(new[] { "1", "2", "3" }, round.board.Select(r => r[0]));
             Assert.All(round.counters, c => Assert.Equal(new Dictionary<string, string> { ["History"] = "2", ["Science"] = "1" }, c));
-            dynamic entry = LastEntry(session);
+            dynamic entry = LastEntry(session.Server);
             Assert.Equal("Quizduel", (string)entry.scene);
             Assert.Equal(new[] { 1, 2, 3 }, ConIds(entry));
         }

@@ -66,7 +66,7 @@ namespace Tests
             backend.PayIns.ForEach(p => backend.MarkPaid(p.tx));
             Switch(session, "BoxBomber");
             Assert.True(session.RunUntil(() => Scene(session.Server) == "LobbyRunning", 120));
-            int winner = ConIds(LastEntry(session))[0];
+            int winner = ConIds(LastEntry(session.Server))[0];
             Assert.True(session.WaitFor(() => LobbyId(session) != id && backend.Seen().Contains("POST /tournament/create/" + LobbyId(session)), 10));
             Assert.Contains("POST /tournament/payout/" + id + "/" + winner, backend.Seen());
             session.Run(0.2f);
@@ -90,6 +90,7 @@ namespace Tests
             }
         }
 
+        static World Rules() => new World("rules", 0, "Example.Scenes, Example", line => { });
         static T Await<T>(World world, string method, params object[] args) => ((Task<T>)world.Call(Tournament, method, args)).Result;
 
         [Fact]
@@ -100,13 +101,13 @@ namespace Tests
             {
                 using FixedAnswer answer = new FixedAnswer(body);
                 Environment.SetEnvironmentVariable("TOURNAMENT_ENDPOINT", answer.Url);
-                world = new World("rules", 0, "Example.Scenes, Example", line => { });
+                world = Rules();
                 Assert.Equal(received, Await<bool>(world, "PayInReceived", "0x1"));
             }
             using (FixedAnswer empty = new FixedAnswer(""))
             {
                 Environment.SetEnvironmentVariable("TOURNAMENT_ENDPOINT", empty.Url);
-                world = new World("rules", 0, "Example.Scenes, Example", line => { });
+                world = Rules();
                 Assert.Null(((dynamic)world.Call(Tournament, "PayOutWinner", "1")).Result);
             }
         }
@@ -114,7 +115,7 @@ namespace Tests
         [Fact]
         public void DeleteSendsNothingWithoutALobbyOrOutsideATournamentAndAWrongSecretIsRefused()
         {
-            World fresh = new World("rules", 0, "Example.Scenes, Example", line => { });
+            World fresh = Rules();
             ((Task)fresh.Call(Tournament, "DeleteTournamentLobby")).Wait();
             Session session = Lobby(1);
             ((Task)session.Server.Call(Tournament, "NewTournamentLobby")).Wait();
@@ -124,7 +125,7 @@ namespace Tests
             Assert.Contains(backend.Seen(), r => r.StartsWith("POST /tournament/create/") && !r.EndsWith("refused"));
 
             Environment.SetEnvironmentVariable("TOURNAMENT_SECRET_KEY", "wrong");
-            World wrong = new World("rules", 0, "Example.Scenes, Example", line => { });
+            World wrong = Rules();
             Assert.Equal("refused", Await<string>(wrong, "NewTournamentLobby"));
             Assert.EndsWith("refused", backend.Seen().Last());
         }
