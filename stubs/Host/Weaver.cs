@@ -1,5 +1,6 @@
 // Does Mirror's weaver's job for the stand-in: gives every [Command] and [ClientRpc] method of the game a prologue
-// that hands the call to Mirror.NetworkBehaviour.Route, which sends it to the other side instead of running it here.
+// that hands the call to Mirror.NetworkBehaviour.Route, which sends it to the other side instead of running it here,
+// and every [Server] method one that warns and returns the default value where the server is not active.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -50,6 +51,31 @@ namespace Host
                     prologue.Add(il.Create(OpCodes.Stelem_Ref));
                 }
                 prologue.AddRange(new[] { il.Create(OpCodes.Call, route), il.Create(OpCodes.Brfalse, first), il.Create(OpCodes.Ret) });
+                foreach (Instruction instruction in prologue) il.InsertBefore(first, instruction);
+                method.Body.OptimizeMacros();
+            }
+            MethodReference serverActive = game.ImportReference(stubs.GetType("Mirror.NetworkServer").Properties.Single(p => p.Name == "active").GetMethod);
+            MethodReference logWarning = game.ImportReference(stubs.GetType("UnityEngine.Debug").Methods.Single(m => m.Name == "LogWarning"));
+            foreach (MethodDefinition method in game.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody && m.CustomAttributes
+                .Any(a => a.AttributeType.FullName == "Mirror.ServerAttribute")))
+            {
+                method.Body.SimplifyMacros();
+                ILProcessor il = method.Body.GetILProcessor();
+                Instruction first = method.Body.Instructions[0];
+                List<Instruction> prologue = new List<Instruction>
+                {
+                    il.Create(OpCodes.Call, serverActive), il.Create(OpCodes.Brtrue, first),
+                    il.Create(OpCodes.Ldstr, "[Server] function '" + method.FullName + "' called when server was not active"),
+                    il.Create(OpCodes.Call, logWarning)
+                };
+                if (method.ReturnType.FullName != "System.Void")
+                {
+                    VariableDefinition result = new VariableDefinition(method.ReturnType);
+                    method.Body.Variables.Add(result);
+                    method.Body.InitLocals = true;
+                    prologue.Add(il.Create(OpCodes.Ldloc, result));
+                }
+                prologue.Add(il.Create(OpCodes.Ret));
                 foreach (Instruction instruction in prologue) il.InsertBefore(first, instruction);
                 method.Body.OptimizeMacros();
             }

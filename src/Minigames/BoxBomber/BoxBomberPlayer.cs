@@ -39,7 +39,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         public static void ResetBoxes()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.BoxBomberPlayer::ResetBoxes()' called when server was not active"); return; }
             foreach (BoxBomberPlayer player in FindObjectsOfType<BoxBomberPlayer>())
             {
                 player.selected = false;

@@ -107,7 +107,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         private void ExplodeServer()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.GameHandler::ExplodeServer()' called when server was not active"); return; }
 
             print("Server Explode");
             timer = -1;
@@ -154,7 +153,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         private void SelectBoxServer()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.GameHandler::SelectBoxServer()' called when server was not active"); return; }
             int prev = selectedBoxPlayer;
             print("Server SelectBox " + boxBombPlayers.Length + "boxes length");
             if(boxBombPlayers.Length == 1 && FindObjectsOfType<LobbyClient>().Length > 1)
@@ -218,7 +216,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         void LastSurvivorServer()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.GameHandler::LastSurvivorServer()' called when server was not active"); return; }
             LastSurvivorClient();
             CheckForAchievementSucceeded();
             ApplyLeaderboardEntry();
@@ -245,7 +242,6 @@ namespace Multiplayer.Minigames.BoxBomber
 
         [Server]
         void CheckForAchievementSucceeded() {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.GameHandler::CheckForAchievementSucceeded()' called when server was not active"); return; }
             string achievement = "BoxBomberFullLobby";
 
             int maxplayer = (from obj in UnityEngine.Object.FindObjectsOfType<Minigame>() where obj.scene == "BoxBomber" select obj).First().maxPlayer;
@@ -280,7 +276,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         public void ApplyLeaderboardEntry()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void Multiplayer.Minigames.BoxBomber.GameHandler::ApplyLeaderboardEntry()' called when server was not active"); return; }
             List<LobbyLeaderboard.PlayerPlacement> leaderboard = new List<LobbyLeaderboard.PlayerPlacement>();
             explodedPlayers.Reverse();
             int rank = 1;
