@@ -142,8 +142,6 @@ namespace Multiplayer.Minigames
             {
                 LobbyClient lc = go.GetComponent<LobbyClient>();
                 lc.RequestSpawn();
-
-                string goTag = go.tag;
             }
 
             if (TagToDelete != "")

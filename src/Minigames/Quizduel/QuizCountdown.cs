@@ -49,7 +49,6 @@ namespace Multiplayer.Minigames.Quizduel
             countdownCircleTimer.fillAmount = 1f;
             countdownText.text = ((int)currentTime).ToString();
             updateTime = true;
-            updateTime = true;
             animator.Play("TimerAnimation");
             audioSource.Play();
         }
