@@ -32,7 +32,7 @@ namespace Multiplayer.PlayerMovementControllers
         /// <summary>
         /// The controller's step offset at start, which grounded frames restore after it is zeroed in the air.
         /// </summary>
-        private float orgininalStepOffset;
+        private float originalStepOffset;
 
         //gravity
         public float ySpeed = -0.5f;
@@ -79,7 +79,7 @@ namespace Multiplayer.PlayerMovementControllers
         private void Start()
         {
             characterController = gameObject.GetComponent<CharacterController>();
-            orgininalStepOffset = characterController.stepOffset;
+            originalStepOffset = characterController.stepOffset;
             syncPlayerAnimation = gameObject.GetComponent<SyncVarPlayerAnimationState>();
 
             if (isLocalPlayer == true)
@@ -162,7 +162,7 @@ namespace Multiplayer.PlayerMovementControllers
             // leaving the ground, and a press made that long before landing still counts.
             if (Time.time - lastGroundedTime <= jumpButtonGracePeriod)
             {
-                characterController.stepOffset = orgininalStepOffset;
+                characterController.stepOffset = originalStepOffset;
                 // A small downward speed keeps the controller pressed to the ground so isGrounded
                 // stays true next frame.
                 ySpeed = -0.5f;
