@@ -107,7 +107,6 @@ namespace Multiplayer.Minigames.BoxBomber
         [Server]
         private void ExplodeServer()
         {
-
             print("Server Explode");
             timer = -1;
             boxBombPlayers[selectedBoxPlayer].selected = false;
